@@ -1,0 +1,147 @@
+using System.Globalization;
+using System.Runtime.InteropServices;
+using Hostpanel.Sdk.Plugins.Enums;
+using Hostpanel.Sdk.Plugins.Registrar;
+using Renrelia.Hostpanel.Plugins.ResellerClub.Domain;
+using Renrelia.Hostpanel.Plugins.ResellerClub.Infrastructure.Json;
+
+namespace Renrelia.Hostpanel.Plugins.ResellerClub.Infrastructure;
+
+/// <summary>
+/// Moves the registrar's record vocabulary onto ResellerClub's: the type names, the per-type URL word, and the
+/// field sets for add and modify. Priority is sent for MX records only. These mappers exist so the adapter speaks
+/// one language and the gateway speaks the other.
+/// </summary>
+internal static class ResellerClubDnsMapper
+{
+    /// <summary>Spells a record type the way ResellerClub names it.</summary>
+    public static string TypeName(RegistrarDnsRecordType type)
+    {
+        // An unsupported type throws here instead of producing a type name.
+        return type switch
+        {
+            RegistrarDnsRecordType.A     => "A",
+            RegistrarDnsRecordType.AAAA  => "AAAA",
+            RegistrarDnsRecordType.CNAME => "CNAME",
+            RegistrarDnsRecordType.MX    => "MX",
+            RegistrarDnsRecordType.TXT   => "TXT",
+            RegistrarDnsRecordType.NS    => "NS",
+            _                            => throw new ArgumentOutOfRangeException(nameof(type), type, "The record type is not supported.")
+        };
+    }
+
+    /// <summary>The per-type path word, used where the path names the type.</summary>
+    public static string PathWord(RegistrarDnsRecordType type)
+    {
+        // This must cover the same types as TypeName. A and AAAA map to ipv4 and ipv6 rather than
+        // to their type names.
+        return type switch
+        {
+            RegistrarDnsRecordType.A     => "ipv4",
+            RegistrarDnsRecordType.AAAA  => "ipv6",
+            RegistrarDnsRecordType.CNAME => "cname",
+            RegistrarDnsRecordType.MX    => "mx",
+            RegistrarDnsRecordType.TXT   => "txt",
+            RegistrarDnsRecordType.NS    => "ns",
+            _                            => throw new ArgumentOutOfRangeException(nameof(type), type, "The record type is not supported.")
+        };
+    }
+
+    /// <summary>The fields that create a record: domain, host and value.</summary>
+    public static List<KeyValuePair<string, string>> ToFields(string domainName, RegistrarDnsRecord record)
+    {
+        List<KeyValuePair<string, string>> fields = new List<KeyValuePair<string, string>>(3);
+        // SetCount creates the three slots so the span can write them. Every slot must be
+        // assigned, because an unset one holds a default pair with a null key.
+        CollectionsMarshal.SetCount(fields, 3);
+        Span<KeyValuePair<string, string>> view = CollectionsMarshal.AsSpan(fields);
+        int cursor = 0;
+        view[cursor] = new KeyValuePair<string, string>("domain-name", domainName);
+        cursor++;
+        view[cursor] = new KeyValuePair<string, string>("host", ResellerClubDnsRecords.HostOf(record.Host));
+        cursor++;
+        // A new record gets no TTL or priority here. A caller that wants them appends them through
+        // AppendTiming.
+        view[cursor] = new KeyValuePair<string, string>("value", record.Value.Trim());
+
+        return fields;
+    }
+
+    /// <summary>
+    /// The fields that change a record: the held record's host and value, the wanted value, and the wanted
+    /// record's timing.
+    /// </summary>
+    public static List<KeyValuePair<string, string>> ToUpdateFields(string domainName, RegistrarDnsRecord held, RegistrarDnsRecord wanted)
+    {
+        List<KeyValuePair<string, string>> fields = new List<KeyValuePair<string, string>>(4);
+        // Four slots are filled through the span. AppendTiming then grows the list with Add, which
+        // is only sound because the span is not used afterwards.
+        CollectionsMarshal.SetCount(fields, 4);
+        Span<KeyValuePair<string, string>> view = CollectionsMarshal.AsSpan(fields);
+        int cursor = 0;
+        view[cursor] = new KeyValuePair<string, string>("domain-name", domainName);
+        cursor++;
+        // The held record's host and current value identify the record to change. The wanted
+        // record supplies only the new value and its timing, so a host change cannot be expressed
+        // here.
+        view[cursor] = new KeyValuePair<string, string>("host", ResellerClubDnsRecords.HostOf(held.Host));
+        cursor++;
+        view[cursor] = new KeyValuePair<string, string>("current-value", held.Value.Trim());
+        cursor++;
+        view[cursor] = new KeyValuePair<string, string>("new-value", wanted.Value.Trim());
+        AppendTiming(fields, wanted);
+
+        return fields;
+    }
+
+    /// <summary>Adds TTL and, for MX, priority where the value is set.</summary>
+    public static void AppendTiming(List<KeyValuePair<string, string>> fields, RegistrarDnsRecord record)
+    {
+        // A TTL of zero or less is omitted rather than sent as a number.
+        if (record.Ttl > 0)
+        {
+            fields.Add(new KeyValuePair<string, string>("ttl", record.Ttl.ToString(CultureInfo.InvariantCulture)));
+        }
+
+        // Priority is sent only for MX records and only when set. A priority on any other type is
+        // dropped.
+        if (record.Type == RegistrarDnsRecordType.MX && record.Priority is int priority)
+        {
+            fields.Add(new KeyValuePair<string, string>("priority", priority.ToString(CultureInfo.InvariantCulture)));
+        }
+    }
+
+    /// <summary>
+    /// Reads one row of the record list, under the type the caller requested. A row with no value cannot be
+    /// adopted, so it is a hard failure rather than a blank record.
+    /// </summary>
+    public static RegistrarDnsRecord FromRow(RegistrarDnsRecordType type, ResellerClubJsonObject row)
+    {
+        string? host = row.Text("host");
+        string? value = row.Text("value");
+        // A blank host is accepted and only a missing one is refused. A blank value is refused.
+        if (string.IsNullOrWhiteSpace(value) || host is null)
+        {
+            throw ResellerClubApiException.Unusable("dns/manage/search-records.json", Domain.Enums.ResellerClubApiFault.InvalidRecordRow);
+        }
+
+        int ttl = 0;
+        long? seconds = row.Number("timetolive");
+        // A missing TTL, or one above int.MaxValue, leaves ttl at 0 rather than failing the row.
+        if (seconds is { } secondsValue && secondsValue <= int.MaxValue)
+        {
+            ttl = (int)secondsValue;
+        }
+
+        int? priority = null;
+        // NumberStyles.None accepts digits only, so signs, spaces or decimals leave priority
+        // unset. The parse runs for every type, but its result is used only for MX.
+        bool hasPriority = int.TryParse(row.Text("priority"), NumberStyles.None, CultureInfo.InvariantCulture, out int parsed);
+        if (type == RegistrarDnsRecordType.MX && hasPriority)
+        {
+            priority = parsed;
+        }
+
+        return new RegistrarDnsRecord(null, type, ResellerClubDnsRecords.HostOf(host), value.Trim(), ttl, priority);
+    }
+}
