@@ -8,8 +8,6 @@ using Renrelia.Hostpanel.Plugins.ResellerClub.Domain;
 using Renrelia.Hostpanel.Plugins.ResellerClub.Domain.Enums;
 using Renrelia.Hostpanel.Plugins.ResellerClub.Infrastructure;
 using Renrelia.Hostpanel.Plugins.ResellerClub.Infrastructure.Configuration;
-using Renrelia.Hostpanel.Plugins.ResellerClub.Infrastructure.Enums;
-using Renrelia.Hostpanel.Plugins.ResellerClub.Infrastructure.Exceptions;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 
@@ -107,7 +105,7 @@ public sealed class ResellerClubRegistrar : RegistrarProviderBase, IRegistrarOpe
 
         // The name is looked up before the term, contact or servers are checked, so a retry after
         // a registration that went through returns the held order as already done even if its
-        // other inputs would now be refused. A terminated or cancelled order counts as not found,
+        // other inputs would now be refused. A deleted or archived order counts as not found,
         // so the name can be registered again, while a suspended one stops here.
         ResellerClubResult<ResellerClubDomain> held = InService(await FindHeldAsync(api, name.FullName, ct));
         if (held.Outcome is ResellerClubOutcome.Ok)
@@ -126,7 +124,7 @@ public sealed class ResellerClubRegistrar : RegistrarProviderBase, IRegistrarOpe
             return OrderRefused(RegistrarRefusalReason.InvalidTerm);
         }
 
-        if (!ResellerClubContacts.IsComplete(context.Contact))
+        if (!ResellerClubContacts.IsComplete(context.Contact, context.RoleContacts))
         {
             return OrderRefused(RegistrarRefusalReason.InvalidContact);
         }
@@ -146,7 +144,7 @@ public sealed class ResellerClubRegistrar : RegistrarProviderBase, IRegistrarOpe
             return NotDone<RegistrarOrder>(customer);
         }
 
-        ResellerClubResult<string> contact = await api.EnsureContactAsync(customer.Value!, context.Contact, ct);
+        ResellerClubResult<ResellerClubContactIds> contact = await ResellerClubContactEnsurer.EnsureAsync(api, customer.Value!, context.Contact, context.RoleContacts, ct);
         if (contact.Outcome is not ResellerClubOutcome.Ok)
         {
             return NotDone<RegistrarOrder>(contact);
@@ -213,7 +211,7 @@ public sealed class ResellerClubRegistrar : RegistrarProviderBase, IRegistrarOpe
             return OrderRefused(RegistrarRefusalReason.InvalidEppCode);
         }
 
-        if (!ResellerClubContacts.IsComplete(context.Contact))
+        if (!ResellerClubContacts.IsComplete(context.Contact, context.RoleContacts))
         {
             return OrderRefused(RegistrarRefusalReason.InvalidContact);
         }
@@ -224,7 +222,7 @@ public sealed class ResellerClubRegistrar : RegistrarProviderBase, IRegistrarOpe
             return NotDone<RegistrarOrder>(customer);
         }
 
-        ResellerClubResult<string> contact = await api.EnsureContactAsync(customer.Value!, context.Contact, ct);
+        ResellerClubResult<ResellerClubContactIds> contact = await ResellerClubContactEnsurer.EnsureAsync(api, customer.Value!, context.Contact, context.RoleContacts, ct);
         if (contact.Outcome is not ResellerClubOutcome.Ok)
         {
             return NotDone<RegistrarOrder>(contact);
@@ -290,7 +288,7 @@ public sealed class ResellerClubRegistrar : RegistrarProviderBase, IRegistrarOpe
         bool autoRenew = domain.AutoRenew ?? throw NotReported();
         // The renewal answer is judged only by its refusal. Whether the renewal took effect is
         // decided by the read-back below.
-        ResellerClubRenewResult renewed = await api.RenewAsync(domain.OrderId!, context.Years, expiresAt, autoRenew, ct);
+        ResellerClubResult renewed = await api.RenewAsync(domain.OrderId!, context.Years, expiresAt, autoRenew, ct);
         if (renewed.Refusal is { } refusal)
         {
             return OrderRefused(refusal);
@@ -335,8 +333,8 @@ public sealed class ResellerClubRegistrar : RegistrarProviderBase, IRegistrarOpe
             return OperationResult<RegistrarRefusalReason>.AlreadyDone();
         }
 
-        // The gone check has to come before InService, because InService turns a terminated or
-        // cancelled order into not found, and that would report a settled cancellation as a
+        // The gone check has to come before InService, because InService turns a deleted or
+        // archived order into not found, and that would report a settled cancellation as a
         // missing name.
         ResellerClubResult<ResellerClubDomain> inService = InService(held);
         if (inService.Outcome is not ResellerClubOutcome.Ok)
@@ -422,7 +420,7 @@ public sealed class ResellerClubRegistrar : RegistrarProviderBase, IRegistrarOpe
     {
         // The registrant is the name's one named holder, so an incomplete
         // holder is refused before anything is asked of ResellerClub.
-        if (!ResellerClubContacts.IsComplete(context.Contact))
+        if (!ResellerClubContacts.IsComplete(context.Contact, context.RoleContacts))
         {
             return OperationResult<RegistrarRefusalReason>.Refused(RegistrarRefusalReason.InvalidContact);
         }
@@ -440,13 +438,13 @@ public sealed class ResellerClubRegistrar : RegistrarProviderBase, IRegistrarOpe
             // pointed at the one bearing the given identity — creating it where
             // none does — under the order's customer.
             string customerId = domain.CustomerId ?? throw NotReported();
-            ResellerClubResult<string> contact = await api.EnsureContactAsync(customerId, context.Contact, ct);
+            ResellerClubResult<ResellerClubContactIds> contact = await ResellerClubContactEnsurer.EnsureAsync(api, customerId, context.Contact, context.RoleContacts, ct);
             if (contact.Outcome is not ResellerClubOutcome.Ok)
             {
                 return NotDone(contact);
             }
 
-            return Applied(await api.ReplaceContactAsync(domain.OrderId!, contact.Value!, ct));
+            return Applied(await api.ReplaceContactsAsync(domain.OrderId!, contact.Value!, ct));
         }, ct);
     }
 
@@ -619,10 +617,10 @@ public sealed class ResellerClubRegistrar : RegistrarProviderBase, IRegistrarOpe
         => ResellerClubApiException.Unusable("domains/details.json", ResellerClubApiFault.StateNotReported);
 
     private static bool IsGone(ResellerClubDomainStatus status)
-        => status is ResellerClubDomainStatus.Terminated or ResellerClubDomainStatus.Cancelled;
+        => status is ResellerClubDomainStatus.Deleted or ResellerClubDomainStatus.Archived;
 
     /// <summary>
-    /// Failures pass through unchanged. Terminated or cancelled orders become not found, and
+    /// Failures pass through unchanged. Deleted or archived orders become not found, and
     /// suspended orders become a refusal.
     /// </summary>
     private static ResellerClubResult<ResellerClubDomain> InService(ResellerClubResult<ResellerClubDomain> held)
@@ -639,7 +637,7 @@ public sealed class ResellerClubRegistrar : RegistrarProviderBase, IRegistrarOpe
 
         // A suspended order cannot be acted on until it is resumed, so the
         // operation is refused rather than asked of it.
-        return held.Value.Status is ResellerClubDomainStatus.SuspendedByRegistry or ResellerClubDomainStatus.SuspendedByReseller
+        return held.Value.Status is ResellerClubDomainStatus.Suspended
             ? ResellerClubResult<ResellerClubDomain>.Refused(RegistrarRefusalReason.InvalidTerm)
             : held;
     }

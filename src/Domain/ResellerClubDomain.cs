@@ -20,6 +20,6 @@ public sealed record ResellerClubDomain(
     bool? WhoisPrivacy,
     bool? RegistrarLock,
     IReadOnlyList<string> Nameservers,
-    string CustomerId,
-    RegistrarEppCode EppCode,
-    RegistrarContact Registrant);
+    string? CustomerId,
+    RegistrarEppCode? EppCode,
+    RegistrarContact? Registrant);

@@ -8,7 +8,7 @@ namespace Renrelia.Hostpanel.Plugins.ResellerClub.Infrastructure;
 /// </summary>
 /// <param name="Path">The API path, e.g. "domains/suspend.json".</param>
 /// <param name="Fields">Ordered form fields; repeated names are kept in order for multi-valued fields.</param>
-/// <param name="IsRead">Whether the operation only reads data, which makes a retried call safe.</param>
+/// <param name="ReadOnly">Whether the operation only reads data, which makes a retried call safe.</param>
 [SuppressMessage(
     "Style",
     "IDE1006:Naming Styles",
@@ -16,12 +16,12 @@ namespace Renrelia.Hostpanel.Plugins.ResellerClub.Infrastructure;
 internal sealed record ResellerClubCall(
     string Path,
     IReadOnlyList<KeyValuePair<string, string>> Fields,
-    bool IsRead = false)
+    bool ReadOnly = false)
 {
     /// <summary>Creates a write operation from inline fields.</summary>
     public static ResellerClubCall To(string path, params KeyValuePair<string, string>[] fields)
     {
-        // IsRead stays false here, so an operation built this way counts as a write and is never
+        // ReadOnly stays false here, so an operation built this way counts as a write and is never
         // the retryable kind.
         return new ResellerClubCall(path, fields);
     }
@@ -29,9 +29,9 @@ internal sealed record ResellerClubCall(
     /// <summary>Creates a read-only operation from inline fields, which is the only kind that may be retried.</summary>
     public static ResellerClubCall Read(string path, params KeyValuePair<string, string>[] fields)
     {
-        // Setting IsRead is what allows a retry, so use this only for operations that change
+        // Setting ReadOnly is what allows a retry, so use this only for operations that change
         // nothing on the account.
-        return new ResellerClubCall(path, fields, IsRead: true);
+        return new ResellerClubCall(path, fields, ReadOnly: true);
     }
 
     /// <summary>Creates one named form field as a type-inferred key/value pair.</summary>

@@ -21,11 +21,13 @@ internal static class ResellerClubDnsMapper
         return type switch
         {
             RegistrarDnsRecordType.A     => "A",
-            RegistrarDnsRecordType.AAAA  => "AAAA",
-            RegistrarDnsRecordType.CNAME => "CNAME",
-            RegistrarDnsRecordType.MX    => "MX",
-            RegistrarDnsRecordType.TXT   => "TXT",
-            RegistrarDnsRecordType.NS    => "NS",
+            RegistrarDnsRecordType.Aaaa  => "AAAA",
+            RegistrarDnsRecordType.Cname => "CNAME",
+            RegistrarDnsRecordType.Mx    => "MX",
+            RegistrarDnsRecordType.Txt   => "TXT",
+            RegistrarDnsRecordType.Ns    => "NS",
+            RegistrarDnsRecordType.Srv   => "SRV",
+            RegistrarDnsRecordType.Caa   => "CAA",
             _                            => throw new ArgumentOutOfRangeException(nameof(type), type, "The record type is not supported.")
         };
     }
@@ -38,11 +40,13 @@ internal static class ResellerClubDnsMapper
         return type switch
         {
             RegistrarDnsRecordType.A     => "ipv4",
-            RegistrarDnsRecordType.AAAA  => "ipv6",
-            RegistrarDnsRecordType.CNAME => "cname",
-            RegistrarDnsRecordType.MX    => "mx",
-            RegistrarDnsRecordType.TXT   => "txt",
-            RegistrarDnsRecordType.NS    => "ns",
+            RegistrarDnsRecordType.Aaaa  => "ipv6",
+            RegistrarDnsRecordType.Cname => "cname",
+            RegistrarDnsRecordType.Mx    => "mx",
+            RegistrarDnsRecordType.Txt   => "txt",
+            RegistrarDnsRecordType.Ns    => "ns",
+            RegistrarDnsRecordType.Srv   => "srv",
+            RegistrarDnsRecordType.Caa   => "caa",
             _                            => throw new ArgumentOutOfRangeException(nameof(type), type, "The record type is not supported.")
         };
     }
@@ -105,7 +109,7 @@ internal static class ResellerClubDnsMapper
 
         // Priority is sent only for MX records and only when set. A priority on any other type is
         // dropped.
-        if (record.Type == RegistrarDnsRecordType.MX && record.Priority is int priority)
+        if (record.Type == RegistrarDnsRecordType.Mx && record.Priority is int priority)
         {
             fields.Add(new KeyValuePair<string, string>("priority", priority.ToString(CultureInfo.InvariantCulture)));
         }
@@ -137,7 +141,7 @@ internal static class ResellerClubDnsMapper
         // NumberStyles.None accepts digits only, so signs, spaces or decimals leave priority
         // unset. The parse runs for every type, but its result is used only for MX.
         bool hasPriority = int.TryParse(row.Text("priority"), NumberStyles.None, CultureInfo.InvariantCulture, out int parsed);
-        if (type == RegistrarDnsRecordType.MX && hasPriority)
+        if (type == RegistrarDnsRecordType.Mx && hasPriority)
         {
             priority = parsed;
         }

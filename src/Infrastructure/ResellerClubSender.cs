@@ -88,7 +88,7 @@ internal sealed class ResellerClubSender(
     {
         // Reads go as GET with the signed fields in the query, and everything else as a signed
         // form POST. Both carry the account and key.
-        var message = call.IsRead
+        var message = call.ReadOnly
             ? new HttpRequestMessage(HttpMethod.Get, endpoint.ReadAddressOf(call.Path, call.Fields))
             : new HttpRequestMessage(HttpMethod.Post, endpoint.AddressOf(call.Path))
             {

@@ -1,5 +1,5 @@
 using System;
-using Renrelia.Hostpanel.Plugins.ResellerClub.Infrastructure.Enums;
+using Renrelia.Hostpanel.Plugins.ResellerClub.Domain.Enums;
 
 namespace Renrelia.Hostpanel.Plugins.ResellerClub.Infrastructure.Exceptions;
 

@@ -1,6 +1,6 @@
 using System.Net.Http;
 using System.Text;
-using Renrelia.Hostpanel.Plugins.ResellerClub.Infrastructure.Enums;
+using Renrelia.Hostpanel.Plugins.ResellerClub.Domain.Enums;
 using Renrelia.Hostpanel.Plugins.ResellerClub.Infrastructure.Exceptions;
 
 namespace Renrelia.Hostpanel.Plugins.ResellerClub.Infrastructure.Json;

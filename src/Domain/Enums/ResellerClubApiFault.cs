@@ -1,4 +1,4 @@
-namespace Renrelia.Hostpanel.Plugins.ResellerClub.Infrastructure.Enums;
+namespace Renrelia.Hostpanel.Plugins.ResellerClub.Domain.Enums;
 
 /// <summary>
 /// Why a ResellerClub reply could not be trusted.
