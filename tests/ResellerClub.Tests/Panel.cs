@@ -22,7 +22,8 @@ internal sealed class Panel
 
     private static readonly Dictionary<int, decimal> Prices = new() { [1] = 9.50m, [2] = 18.00m };
 
-    public Panel(HttpMessageHandler? transport = null, TimeProvider? time = null)
+    /// <param name="transport">What the host transport sends through, made over the stand-in; the stand-in itself by default.</param>
+    public Panel(Func<ResellerClubApiHandler, HttpMessageHandler>? transport = null)
     {
         Registrar = new ResellerClubApiHandler(
             Account,
@@ -34,10 +35,10 @@ internal sealed class Panel
                 ["dotorg"] = new(["org"], Prices, Prices, Prices),
             },
             ["ns1.parking.example", "ns2.parking.example"]);
-        PanelTransport panelTransport = new(transport ?? Registrar);
-        Plugin = time is null
-            ? new ResellerClubRegistrar(new ConfigurationBuilder().Build(), NullLogger<ResellerClubRegistrar>.Instance, panelTransport)
-            : new ResellerClubRegistrar(new ConfigurationBuilder().Build(), NullLogger<ResellerClubRegistrar>.Instance, panelTransport, time);
+        Plugin = new ResellerClubRegistrar(
+            new ConfigurationBuilder().Build(),
+            NullLogger<ResellerClubRegistrar>.Instance,
+            new PanelTransport(transport?.Invoke(Registrar) ?? Registrar));
     }
 
     public ResellerClubApiHandler Registrar { get; }
