@@ -8,9 +8,7 @@ namespace ResellerClub.Tests;
 
 public class DomainRuleTests
 {
-    private static readonly RegistrarContact Holder = new(
-        "Ada", "Lovelace", null, "ada@example.org", "+44.2071234567",
-        "1 Main Street", null, "London", "Greater London", "SW1A 1AA", "GB");
+    private static readonly RegistrarContact Holder = Panel.Holder;
 
     [Fact]
     public void DomainNameIsLowerCasedWithoutItsRootDotAndSplitAtTheFirstLabel()
