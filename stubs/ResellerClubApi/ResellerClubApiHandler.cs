@@ -368,7 +368,7 @@ public sealed partial class ResellerClubApiHandler(
         string name = fields.Need("domain-name");
         string host = fields.Need("host");
         string value = fields.Need(action == "update" ? "current-value" : "value");
-        int held = _records.FindIndex(record => record.Name == name && record.Type == type && record.Host == host && record.Value == value);
+        int held = _records.FindIndex(record => record.Name == name && record.Type == type && record.Host == host && (type == "TXT" ? record.Value == value : string.Equals(record.Value.TrimEnd('.'), value.TrimEnd('.'), StringComparison.OrdinalIgnoreCase)));
         int? ttl = fields.One("ttl") is null ? null : (int)fields.Number("ttl");
         int? priority = fields.One("priority") is null ? null : (int)fields.Number("priority");
         switch (action)
