@@ -191,7 +191,7 @@ public sealed class ResellerClubRegistrar : RegistrarProviderBase, IRegistrarOpe
         ResellerClubDomainName? name = ResellerClubDomainName.TryParse(context.DomainName);
         if (name is null)
         {
-            return OrderRefused(RegistrarRefusalReason.NotInService);
+            return OrderRefused(RegistrarRefusalReason.InvalidDomain);
         }
 
         ResellerClubResult<ResellerClubDomain> held = InService(await FindHeldAsync(api, name.FullName, ct));
@@ -638,7 +638,7 @@ public sealed class ResellerClubRegistrar : RegistrarProviderBase, IRegistrarOpe
         // A suspended order cannot be acted on until it is resumed, so the
         // operation is refused rather than asked of it.
         return held.Value.Status is ResellerClubDomainStatus.Suspended
-            ? ResellerClubResult<ResellerClubDomain>.Refused(RegistrarRefusalReason.InvalidTerm)
+            ? ResellerClubResult<ResellerClubDomain>.Refused(RegistrarRefusalReason.NotInService)
             : held;
     }
 

@@ -117,8 +117,8 @@ public class JobTests
         var read = await Plugin.GetEppCodeAsync(_panel.On(domain), default);
         var registered = await _panel.RegisterAsync("shop.com");
 
-        Assert.Equal(PanelOperationOutcome.Refused, read.Outcome);
-        Assert.Equal(PanelOperationOutcome.Refused, registered.Outcome);
+        Assert.Equal((PanelOperationOutcome.Refused, RegistrarRefusalReason.NotInService), (read.Outcome, read.Reason));
+        Assert.Equal((PanelOperationOutcome.Refused, RegistrarRefusalReason.NotInService), (registered.Outcome, registered.Reason));
     }
 
     [Fact]
