@@ -161,9 +161,7 @@ internal sealed class ResellerClubOrderOperations
         var name = ResellerClubDomainName.TryParse(context.DomainName);
         if (name is null)
         {
-            // Unlike registration, an unparseable name is refused as Other here, not
-            // InvalidDomain.
-            return ResellerClubOutcomes.OrderRefused(RegistrarRefusalReason.Other);
+            return ResellerClubOutcomes.OrderRefused(RegistrarRefusalReason.InvalidDomain);
         }
 
         var existing = ResellerClubDomainLoader.InService(await ResellerClubDomainLoader.FindHeldAsync(api, name.FullName, ct));
