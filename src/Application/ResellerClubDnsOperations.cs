@@ -150,7 +150,7 @@ internal sealed class ResellerClubDnsOperations(ResellerClubDomainLoader loader)
     /// <summary>
     /// A change that keeps the record the same record only updates its timing, and is already done when the timing
     /// is the wanted one. Any other change adds the new record unless it is already there, then removes the old one;
-    /// an add that needs an operator's action is answered without removing the old record.
+    /// an add that is not done is answered without removing the old record.
     /// </summary>
     private static async Task<OperationResult<ResultEnums.RegistrarRefusalReason>> UpdateRecordAsync(
         IResellerClubApi api,
@@ -198,13 +198,13 @@ internal sealed class ResellerClubDnsOperations(ResellerClubDomainLoader loader)
                 : OperationResult<ResultEnums.RegistrarRefusalReason>.NotFound();
         }
 
-        // A new record already present is not added again. Only an add that waits on an operator
-        // stops the removal; otherwise the answer given is the removal's.
+        // A new record already present is not added again. An add that is not done stops the
+        // removal; otherwise the answer given is the removal's.
         if (!taken)
         {
             OperationResult<ResultEnums.RegistrarRefusalReason> added =
                 ResellerClubOutcomes.Applied(await api.AddDnsRecordAsync(domain.Name, context.Updated, ct));
-            if (added.Outcome is ResultEnums.PanelOperationOutcome.OperatorAction)
+            if (added.Outcome is not ResultEnums.PanelOperationOutcome.Done)
             {
                 return added;
             }
