@@ -595,12 +595,12 @@ public sealed class ResellerClubRegistrar : RegistrarProviderBase, IRegistrarOpe
         where T : class
         => failed.Outcome is ResellerClubOutcome.NotFound
             ? ValueResult<T, RegistrarRefusalReason>.NotFound()
-            : ValueResult<T, RegistrarRefusalReason>.Refused(failed.Refusal ?? throw new InvalidOperationException("An answer that succeeded is not a failure."));
+            : ValueResult<T, RegistrarRefusalReason>.Refused(failed.Refusal ?? throw new InvalidOperationException(ResellerClubAnswer.NoFailure));
 
     private static OperationResult<RegistrarRefusalReason> NotDone(ResellerClubAnswer failed)
         => failed.Outcome is ResellerClubOutcome.NotFound
             ? OperationResult<RegistrarRefusalReason>.NotFound()
-            : OperationResult<RegistrarRefusalReason>.Refused(failed.Refusal ?? throw new InvalidOperationException("An answer that succeeded is not a failure."));
+            : OperationResult<RegistrarRefusalReason>.Refused(failed.Refusal ?? throw new InvalidOperationException(ResellerClubAnswer.NoFailure));
 
     /// <summary>
     /// The change counts as done unless the answer carries a refusal.

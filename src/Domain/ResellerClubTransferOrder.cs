@@ -22,8 +22,8 @@ public sealed record ResellerClubTransferOrder(
         builder.Append(", EppCode = ").Append("***");
         builder.Append(", WhoisPrivacy = ").Append(WhoisPrivacy);
         builder.Append(", CustomerId = ").Append(CustomerId);
-        // Appended as an object, so the contacts print through their own ToString.
-        builder.Append(", Contacts = ").Append((object)Contacts);
+        // The contacts print through their own ToString.
+        builder.Append(", Contacts = ").Append(Contacts);
         return true;
     }
 }

@@ -667,9 +667,9 @@ internal sealed class ResellerClubApiClient : IResellerClubApi
             var total = reply.Value.Root.Number("recsindb")
                 ?? throw ResellerClubApiException.Unusable(path, ResellerClubApiFault.MissingCount);
 
-            var page_rows = reply.Value.Root.Objects();
+            var pageRows = reply.Value.Root.Objects();
 
-            rows.AddRange(page_rows);
+            rows.AddRange(pageRows);
 
             // recsindb is the only true end marker; a short page is not.
             if (rows.Count >= total)
@@ -678,7 +678,7 @@ internal sealed class ResellerClubApiClient : IResellerClubApi
             }
 
             // But an empty page while rows are still owed is a contradiction we must not loop on.
-            if (page_rows.Count == 0)
+            if (pageRows.Count == 0)
             {
                 throw ResellerClubApiException.Unusable(path, ResellerClubApiFault.EmptyPage);
             }

@@ -89,7 +89,7 @@ internal static class ResellerClubPricingReader
         // An empty result fails, so a caller never receives a blank price list.
         return rows.Count == 0
             ? throw ResellerClubApiException.Unusable("products/reseller-cost-price.json", ResellerClubApiFault.EmptyPriceList)
-            : (IReadOnlyList<RegistrarTldPricing>)rows.Values.ToList();
+            : rows.Values.ToList();
     }
 
     private static string Normalized(string tld)

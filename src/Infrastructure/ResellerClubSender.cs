@@ -40,9 +40,9 @@ internal sealed class ResellerClubSender(
         ResellerClubCall call,
         CancellationToken ct)
     {
-        // Stays 0 until a response arrives, so a failure before then carries no HTTP status into
-        // the exception.
-        var status = 0;
+        // Stays NoHttpStatus until a response arrives, so a failure before then carries no HTTP
+        // status into the exception.
+        var status = ResellerClubApiException.NoHttpStatus;
 
         try
         {
