@@ -559,21 +559,16 @@ internal sealed class ResellerClubApiClient : IResellerClubApi
         bool whoisPrivacy,
         bool autoRenew)
     {
-        var roles = RoleContactFields(contacts);
         // The four fixed fields are customer-id, invoice-option, purchase-privacy and auto-renew.
         // With the four role ids this gives eight fields, in the order they are written below.
-        var fields = new KeyValuePair<string, string>[4 + roles.Length];
-        var at = 0;
-
-        fields[at++] = ResellerClubCall.Field("customer-id", customerId);
-        roles.CopyTo(fields, at);
-        at += roles.Length;
-        fields[at++] = ResellerClubCall.Field("invoice-option", "NoInvoice");
-        fields[at++] = ResellerClubCall.Field("purchase-privacy", Word(whoisPrivacy));
-        // This is the last slot, so the index is not advanced past the end of the array.
-        fields[at] = ResellerClubCall.Field("auto-renew", Word(autoRenew));
-
-        return fields;
+        return
+        [
+            ResellerClubCall.Field("customer-id", customerId),
+            .. RoleContactFields(contacts),
+            ResellerClubCall.Field("invoice-option", "NoInvoice"),
+            ResellerClubCall.Field("purchase-privacy", Word(whoisPrivacy)),
+            ResellerClubCall.Field("auto-renew", Word(autoRenew)),
+        ];
     }
 
     private static KeyValuePair<string, string>[] RoleContactFields(

@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Runtime.InteropServices;
 using Hostpanel.Sdk.Plugins.Enums;
 using Hostpanel.Sdk.Plugins.Registrar;
 using Renrelia.Hostpanel.Plugins.ResellerClub.Domain;
@@ -54,21 +53,14 @@ internal static class ResellerClubDnsMapper
     /// <summary>The fields that create a record: domain, host and value.</summary>
     public static List<KeyValuePair<string, string>> ToFields(string domainName, RegistrarDnsRecord record)
     {
-        List<KeyValuePair<string, string>> fields = new List<KeyValuePair<string, string>>(3);
-        // SetCount creates the three slots so the span can write them. Every slot must be
-        // assigned, because an unset one holds a default pair with a null key.
-        CollectionsMarshal.SetCount(fields, 3);
-        Span<KeyValuePair<string, string>> view = CollectionsMarshal.AsSpan(fields);
-        int cursor = 0;
-        view[cursor] = new KeyValuePair<string, string>("domain-name", domainName);
-        cursor++;
-        view[cursor] = new KeyValuePair<string, string>("host", ResellerClubDnsRecords.HostOf(record.Host));
-        cursor++;
-        // A new record gets no TTL or priority here. A caller that wants them appends them through
-        // AppendTiming.
-        view[cursor] = new KeyValuePair<string, string>("value", record.Value.Trim());
-
-        return fields;
+        return
+        [
+            new KeyValuePair<string, string>("domain-name", domainName),
+            new KeyValuePair<string, string>("host", ResellerClubDnsRecords.HostOf(record.Host)),
+            // A new record gets no TTL or priority here. A caller that wants them appends them
+            // through AppendTiming.
+            new KeyValuePair<string, string>("value", record.Value.Trim()),
+        ];
     }
 
     /// <summary>
@@ -77,22 +69,16 @@ internal static class ResellerClubDnsMapper
     /// </summary>
     public static List<KeyValuePair<string, string>> ToUpdateFields(string domainName, RegistrarDnsRecord held, RegistrarDnsRecord wanted)
     {
-        List<KeyValuePair<string, string>> fields = new List<KeyValuePair<string, string>>(4);
-        // Four slots are filled through the span. AppendTiming then grows the list with Add, which
-        // is only sound because the span is not used afterwards.
-        CollectionsMarshal.SetCount(fields, 4);
-        Span<KeyValuePair<string, string>> view = CollectionsMarshal.AsSpan(fields);
-        int cursor = 0;
-        view[cursor] = new KeyValuePair<string, string>("domain-name", domainName);
-        cursor++;
-        // The held record's host and current value identify the record to change. The wanted
-        // record supplies only the new value and its timing, so a host change cannot be expressed
-        // here.
-        view[cursor] = new KeyValuePair<string, string>("host", ResellerClubDnsRecords.HostOf(held.Host));
-        cursor++;
-        view[cursor] = new KeyValuePair<string, string>("current-value", held.Value.Trim());
-        cursor++;
-        view[cursor] = new KeyValuePair<string, string>("new-value", wanted.Value.Trim());
+        List<KeyValuePair<string, string>> fields =
+        [
+            new KeyValuePair<string, string>("domain-name", domainName),
+            // The held record's host and current value identify the record to change. The wanted
+            // record supplies only the new value and its timing, so a host change cannot be
+            // expressed here.
+            new KeyValuePair<string, string>("host", ResellerClubDnsRecords.HostOf(held.Host)),
+            new KeyValuePair<string, string>("current-value", held.Value.Trim()),
+            new KeyValuePair<string, string>("new-value", wanted.Value.Trim()),
+        ];
         AppendTiming(fields, wanted);
 
         return fields;
