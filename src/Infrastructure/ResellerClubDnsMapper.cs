@@ -55,11 +55,11 @@ internal static class ResellerClubDnsMapper
     {
         return
         [
-            new KeyValuePair<string, string>("domain-name", domainName),
-            new KeyValuePair<string, string>("host", ResellerClubDnsRecords.HostOf(record.Host)),
+            ResellerClubCall.Field("domain-name", domainName),
+            ResellerClubCall.Field("host", ResellerClubDnsRecords.HostOf(record.Host)),
             // A new record gets no TTL or priority here. A caller that wants them appends them
             // through AppendTiming.
-            new KeyValuePair<string, string>("value", record.Value.Trim()),
+            ResellerClubCall.Field("value", record.Value.Trim()),
         ];
     }
 
@@ -71,13 +71,13 @@ internal static class ResellerClubDnsMapper
     {
         List<KeyValuePair<string, string>> fields =
         [
-            new KeyValuePair<string, string>("domain-name", domainName),
+            ResellerClubCall.Field("domain-name", domainName),
             // The held record's host and current value identify the record to change. The wanted
             // record supplies only the new value and its timing, so a host change cannot be
             // expressed here.
-            new KeyValuePair<string, string>("host", ResellerClubDnsRecords.HostOf(held.Host)),
-            new KeyValuePair<string, string>("current-value", held.Value.Trim()),
-            new KeyValuePair<string, string>("new-value", wanted.Value.Trim()),
+            ResellerClubCall.Field("host", ResellerClubDnsRecords.HostOf(held.Host)),
+            ResellerClubCall.Field("current-value", held.Value.Trim()),
+            ResellerClubCall.Field("new-value", wanted.Value.Trim()),
         ];
         AppendTiming(fields, wanted);
 
@@ -90,14 +90,14 @@ internal static class ResellerClubDnsMapper
         // A TTL of zero or less is omitted rather than sent as a number.
         if (record.Ttl > 0)
         {
-            fields.Add(new KeyValuePair<string, string>("ttl", record.Ttl.ToString(CultureInfo.InvariantCulture)));
+            fields.Add(ResellerClubCall.Field("ttl", record.Ttl.ToString(CultureInfo.InvariantCulture)));
         }
 
         // Priority is sent only for MX records and only when set. A priority on any other type is
         // dropped.
         if (record.Type == RegistrarDnsRecordType.Mx && record.Priority is int priority)
         {
-            fields.Add(new KeyValuePair<string, string>("priority", priority.ToString(CultureInfo.InvariantCulture)));
+            fields.Add(ResellerClubCall.Field("priority", priority.ToString(CultureInfo.InvariantCulture)));
         }
     }
 
